@@ -612,28 +612,49 @@ namespace TFSWorkItemLink
         }
 
         /// <summary>
-        /// Retrieve work items of a stored query for team projects; currently returns an empty string
+        /// Retrieve work items of a stored query for team projects
         /// </summary>
         /// <param name="TeamProject">'|' separated list of team projects</param>
-        /// <param name="Folder">query folder</param>
+        /// <param name="Folder">query folder, empty for "Team Queries"</param>
         /// <param name="QueryName">query name</param>
         /// <returns></returns>
         public string GetWorkItems(string TeamProject, string Folder, string QueryName)
         {
             string workitems = "";
 
-            dynamic workitemstore = null;
+            dynamic workitemstore = this.workItemStore;
 
+            List<object> Result = new List<object>();
 
             string[] projectArray = TeamProject.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
-            foreach (string project in projectArray)
+            try
             {
-                if ((workitemstore != null) && (Folder.Equals("")))
+                foreach (string project in projectArray)
                 {
-                    Folder = "Team Queries";
+                    if ((workitemstore != null) && (Folder.Equals("")))
+                    {
+                        Folder = "Team Queries";
+                    }
+
+                    dynamic queryDefinition = workitemstore.Projects[project].QueryHierarchy[Folder][QueryName];
+
+                    System.Collections.IDictionary context = new Dictionary<string, string> { { "project", project } };
+
+                    foreach (var foundWorkItem in workitemstore.Query(queryDefinition.QueryText, context))
+                    {
+                        Result.Add(foundWorkItem);
+                    }
                 }
             }
+            catch (Exception ex)
+            {
+                workitems = "Error retrieving work item list";
+                lastError = workitems + " : " + ex.Message;
+                return workitems;
+            }
+
+            workitems = formatWorkItems(Result);
             return workitems;
         }
 
@@ -644,8 +665,6 @@ namespace TFSWorkItemLink
         /// <returns></returns>
         public string GetWorkItems(string Filter)
         {
-            string workitems = "";
-
             string query = "Select ID, Title, System.TeamProject, System.AssignedTo, System.WorkItemType from WorkItem where not (State = 'Closed')";
 
 
@@ -664,11 +683,24 @@ namespace TFSWorkItemLink
 
  
             System.Collections.IEnumerable Result = null;
-            Type coreType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.CoreField");
 
             MethodInfo Method = workIemStoreType.GetMethod("Query", new Type[]{typeof(String)});
             object[] args = {query};
             Result = (System.Collections.IEnumerable)Method.Invoke(workItemStore, args);
+
+            return formatWorkItems(Result);
+        }
+
+        /// <summary>
+        /// Delimited string of "ID\tTitle\tTeamProject\tWorkItemType\tState\tAssignedTo" for each work item of a query result
+        /// </summary>
+        /// <param name="Result">work items</param>
+        /// <returns></returns>
+        private string formatWorkItems(System.Collections.IEnumerable Result)
+        {
+            string workitems = "";
+
+            Type coreType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.CoreField");
 
             dynamic id = coreType;
             dynamic title = coreType;
@@ -793,6 +825,7 @@ namespace TFSWorkItemLink
             catch (Exception ex)
             {
                this.lastError = ex.Message;
+               valid = false;
             }
 
             if (valid)
@@ -818,7 +851,27 @@ namespace TFSWorkItemLink
         /// <returns></returns>
         public int NewWorkItem()
         {
-			return -1;
+            try
+            {
+                dynamic store = workItemStore;
+
+                dynamic workItemType = store.Projects[0].WorkItemTypes[0];
+
+                Type workItemClass = this.teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItem");
+
+                dynamic wi = Activator.CreateInstance(workItemClass, new object[] { workItemType });
+
+                wi.Title = "New Work Item";
+
+                wi.Save();
+
+                return wi.Id;
+            }
+            catch (Exception ex)
+            {
+                this.lastError = "Error creating work item in TFSWorkitemLink.dll : " + ex.Message;
+                return -1;
+            }
         }
 
 
@@ -830,7 +883,58 @@ namespace TFSWorkItemLink
         /// <returns></returns>
         public int UnLinkWorkItemFromChangeset(int WorkItemID, int ChangeSetID)
         {
-			return -1;
+            try
+            {
+                dynamic store = workItemStore;
+
+                dynamic wi = store.GetWorkItem(WorkItemID);
+
+                if (wi != null)
+                {
+                    dynamic cs = versionControlServer;
+
+                    dynamic changeset = cs.GetChangeset(ChangeSetID, true, true);
+
+                    if (changeset != null)
+                    {
+                        Type eLinkType = this.teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.ExternalLink");
+
+                        dynamic links = wi.Links;
+
+                        foreach (dynamic l in links)
+                        {
+                            if (eLinkType.IsInstanceOfType(l) && l.LinkedArtifactUri == changeset.ArtifactUri.AbsoluteUri)
+                            {
+                                links.Remove(l);
+
+                                wi.History = "Automatically disassociated from changeset " + ChangeSetID;
+
+                                wi.Save();
+
+                                return 1;
+                            }
+                        }
+
+                        this.lastError = "Changeset " + ChangeSetID + " is not associated with WorkItem " + WorkItemID;
+                        return WorkItemID;
+                    }
+                    else
+                    {
+                        this.lastError = "ChangeSet " + ChangeSetID + " does not exist.";
+                        return -1;
+                    }
+                }
+                else
+                {
+                    this.lastError = "WorkItem " + WorkItemID + " does not exist.";
+                    return -1;
+                }
+            }
+            catch (Exception ex)
+            {
+                this.lastError = string.Format("Error unlinking Work Item Id: {0} from Changeset Id: {1} in TFSWorkitemLink.dll : " + ex.Message, WorkItemID, ChangeSetID);
+                return -1;
+            }
         }
 
     }

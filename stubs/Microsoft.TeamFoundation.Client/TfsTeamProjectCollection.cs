@@ -11,10 +11,7 @@ namespace Microsoft.TeamFoundation.Client
     {
         public TfsTeamProjectCollection(Uri uri)
         {
-            this.Uri = uri;
         }
-
-        public Uri Uri { get; }
 
         /// <summary>
         /// Create the service of the given type (such as VersionControlServer) for this collection

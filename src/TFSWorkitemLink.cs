@@ -455,7 +455,7 @@ namespace TFSWorkItemLink
                         }
 
  // associated work item array
-                        int[] idArray = Array.ConvertAll(WorkItemIDs.Split(','), int.Parse);
+                        int[] idArray = Array.ConvertAll((WorkItemIDs ?? "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries), int.Parse);
 
 
 // copy workitem array to Workitemarray

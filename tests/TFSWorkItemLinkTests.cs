@@ -118,6 +118,10 @@ public class TFSWorkItemLinkTests : IDisposable
             "link|2|vstfs:///VersionControl/Changeset/2",
         }, Rows().Skip(8));
 
+        Assert.Equal(3, link.CheckInRevisionWithWorkItems("$/ProjectB", "Dev", "", "Report", "", "", ""));
+        Assert.Contains("changeset|3|" + Me + "|Report|$/ProjectB/report.sql", Rows());
+        Assert.DoesNotContain(Rows(), row => row.EndsWith("Changeset/3"));
+
         Assert.Equal(0, link.CheckInRevisionWithWorkItems("$/ProjectB", "Elsewhere", "", "Report", "4", "", ""));
         Assert.Equal("There are no pending changes to check in", link.LastError());
     }

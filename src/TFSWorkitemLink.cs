@@ -316,7 +316,7 @@ namespace TFSWorkItemLink
             {
                 if (teamFoundationVersionControlAssembly != null && tfs != null)
                 {
-                    Type tempType = teamFoundationVersionControlAssembly.GetType("Microsoft.TeamFoundation.VersionControl.Client.VersionControlServer");
+                    Type versionControlServerType = teamFoundationVersionControlAssembly.GetType("Microsoft.TeamFoundation.VersionControl.Client.VersionControlServer");
                     Type tfsType = teamFoundationClientAssembly.GetType("Microsoft.TeamFoundation.Client.TfsTeamProjectCollection");
 
                     MethodInfo method = null;
@@ -340,7 +340,7 @@ namespace TFSWorkItemLink
 
                     if (found)
                     {
-                        object[] args = { tempType };
+                        object[] args = { versionControlServerType };
 
                         versionControlServer = method.Invoke(tfs, args);
                     }
@@ -444,9 +444,9 @@ namespace TFSWorkItemLink
 
                                 if (dataInfo.Length == 2)
                                 {
-                                   var n = Activator.CreateInstance(this.CheckInNoteFieldValueType, dataInfo);
+                                   var fieldValue = Activator.CreateInstance(this.CheckInNoteFieldValueType, dataInfo);
 
-                                   fields.SetValue(n, index);
+                                   fields.SetValue(fieldValue, index);
                                 }
                                 index++;
                             }
@@ -478,9 +478,9 @@ namespace TFSWorkItemLink
                             if (wi != null)
                             {
                                 object[] args = { wi, associateAction };
-                                var n = Activator.CreateInstance(this.WorkItemCheckinInfoType, args);
+                                var checkinInfo = Activator.CreateInstance(this.WorkItemCheckinInfoType, args);
 
-                                itemArray.SetValue(n, index);
+                                itemArray.SetValue(checkinInfo, index);
                                 index++;
                             }
                         }
@@ -541,9 +541,9 @@ namespace TFSWorkItemLink
 
                 if (wi != null)
                 {
-                    dynamic cs = versionControlServer;
+                    dynamic vcServer = versionControlServer;
 
-                    dynamic changeset = cs.GetChangeset(ChangeSetID, true, true);
+                    dynamic changeset = vcServer.GetChangeset(ChangeSetID, true, true);
 
                     if (changeset != null)
                     {
@@ -562,7 +562,7 @@ namespace TFSWorkItemLink
                         {
                             dynamic lType = store.RegisteredLinkTypes["Fixed in Changeset"];
 
-                            dynamic c = cs.GetChangeset(ChangeSetID);
+                            dynamic c = vcServer.GetChangeset(ChangeSetID);
                             
 
 
@@ -679,12 +679,12 @@ namespace TFSWorkItemLink
             }
 
             query = query + " Order by ID";
-            Type workIemStoreType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItemStore");
+            Type workItemStoreType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItemStore");
 
  
             System.Collections.IEnumerable Result = null;
 
-            MethodInfo Method = workIemStoreType.GetMethod("Query", new Type[]{typeof(String)});
+            MethodInfo Method = workItemStoreType.GetMethod("Query", new Type[]{typeof(String)});
             object[] args = {query};
             Result = (System.Collections.IEnumerable)Method.Invoke(workItemStore, args);
 
@@ -891,9 +891,9 @@ namespace TFSWorkItemLink
 
                 if (wi != null)
                 {
-                    dynamic cs = versionControlServer;
+                    dynamic vcServer = versionControlServer;
 
-                    dynamic changeset = cs.GetChangeset(ChangeSetID, true, true);
+                    dynamic changeset = vcServer.GetChangeset(ChangeSetID, true, true);
 
                     if (changeset != null)
                     {

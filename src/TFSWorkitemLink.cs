@@ -407,10 +407,8 @@ namespace TFSWorkItemLink
                     //  Get all the pending changes for this workspace.
                     string[] fileArray = FileNames.Split(',');
 
-                    dynamic recursion = recurseType;
-                    dynamic fullRecursion = Enum.Parse(recursion, "Full");
-                    dynamic checkinAction = wiAssociateType;
-                    dynamic associateAction = Enum.Parse(checkinAction, "Associate");
+                    dynamic fullRecursion = Enum.Parse(recurseType, "Full");
+                    dynamic associateAction = Enum.Parse(wiAssociateType, "Associate");
 
                     dynamic pendingChanges = workspace.GetPendingChanges(fileArray, fullRecursion, false);
 
@@ -560,12 +558,6 @@ namespace TFSWorkItemLink
 
                         if (link != null)
                         {
-                            dynamic lType = store.RegisteredLinkTypes["Fixed in Changeset"];
-
-                            dynamic c = vcServer.GetChangeset(ChangeSetID);
-                            
-
-
                             dynamic l = link;
 
                             if ((wi.Links.Contains(l) == false))
@@ -654,8 +646,7 @@ namespace TFSWorkItemLink
                 return workitems;
             }
 
-            workitems = formatWorkItems(Result);
-            return workitems;
+            return formatWorkItems(Result);
         }
 
         /// <summary>
@@ -682,11 +673,9 @@ namespace TFSWorkItemLink
             Type workItemStoreType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItemStore");
 
  
-            System.Collections.IEnumerable Result = null;
-
             MethodInfo Method = workItemStoreType.GetMethod("Query", new Type[]{typeof(String)});
             object[] args = {query};
-            Result = (System.Collections.IEnumerable)Method.Invoke(workItemStore, args);
+            System.Collections.IEnumerable Result = (System.Collections.IEnumerable)Method.Invoke(workItemStore, args);
 
             return formatWorkItems(Result);
         }
@@ -702,19 +691,12 @@ namespace TFSWorkItemLink
 
             Type coreType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.CoreField");
 
-            dynamic id = coreType;
-            dynamic title = coreType;
-            dynamic teamProject = coreType;
-            dynamic workItemType = coreType;
-            dynamic status = coreType;
-            dynamic assignedTo = coreType;
-
-            id = Enum.Parse(id,"Id");
-            title = Enum.Parse(title,"Title");
-            teamProject = Enum.Parse(teamProject,"TeamProject");
-            workItemType = Enum.Parse(workItemType,"WorkItemType");
-            status = Enum.Parse(status,"State");
-            assignedTo = Enum.Parse(assignedTo,"AssignedTo");
+            dynamic id = Enum.Parse(coreType,"Id");
+            dynamic title = Enum.Parse(coreType,"Title");
+            dynamic teamProject = Enum.Parse(coreType,"TeamProject");
+            dynamic workItemType = Enum.Parse(coreType,"WorkItemType");
+            dynamic status = Enum.Parse(coreType,"State");
+            dynamic assignedTo = Enum.Parse(coreType,"AssignedTo");
 
             try
             {

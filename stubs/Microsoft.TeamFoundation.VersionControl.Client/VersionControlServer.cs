@@ -30,11 +30,6 @@ namespace Microsoft.TeamFoundation.VersionControl.Client
             return workspace.RowIndex(CollectionFile.Read()) < 0 ? null : workspace;
         }
 
-        public Changeset GetChangeset(int changesetId)
-        {
-            return GetChangeset(changesetId, false, false);
-        }
-
         public Changeset GetChangeset(int changesetId, bool includeChanges, bool includeDownloadInfo)
         {
             bool found = CollectionFile.Read().Any(row => row[0] == "changeset" && row[1] == changesetId.ToString());
